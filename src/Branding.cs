@@ -95,7 +95,7 @@ namespace CyvoRix {
       }
     }
 
-    public static Label Text(string text, float size, bool bold) {
+    public static Label Text(string text, float size = 10, bool bold = false) {
       return new Label {
         Text = text,
         AutoSize = true,
@@ -107,7 +107,7 @@ namespace CyvoRix {
       };
     }
 
-    public static Button Button(string text, bool primary) {
+    public static Button Button(string text, bool primary = false) {
       var result = new FeedbackButton {
         Text = text,
         AutoSize = true,

@@ -86,6 +86,9 @@ public static class SetupProgram {
    try{InstallEngine.WritePackage(args[1],args[2]);return 0;}catch{return 1;}
   }
   Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
+  if (args.Length==1 && args[0]=="--install-desktop") {
+   using(var window=new SetupWindow())Application.Run(window);return 0;
+  }
   // Draws the first-run window off-screen and saves it as a PNG; the page argument must parse as
   // an integer or this throws.
   if (args.Length>=2 && args[0]=="--render-preview") {

@@ -127,7 +127,7 @@ namespace CyvoRix {
         // An exact match with any listed folder is refused. Folders beneath them are also refused,
         // except beneath the user profile, so Documents\X stays allowed while the profile itself
         // is refused.
-        if (!String.IsNullOrEmpty(forbidden)) { string f=Path.GetFullPath(forbidden).TrimEnd(Path.DirectorySeparatorChar); if (String.Equals(full,f,StringComparison.OrdinalIgnoreCase)||(forbidden!=Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)&&full.StartsWith(f+"\\",StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException("Choose a files folder outside application and account settings."); }
+        if (!String.IsNullOrEmpty(forbidden)) { string f=Path.GetFullPath(forbidden).TrimEnd(Path.DirectorySeparatorChar); if (String.Equals(full,f,StringComparison.OrdinalIgnoreCase)||(forbidden!=Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)&&full.StartsWith(f+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException("Choose a files folder outside application and account settings."); }
       }
       NoLinks(full);
       return full;
@@ -154,7 +154,7 @@ namespace CyvoRix {
             // This is a second guard after the name checks: the resolved path must still sit
             // strictly under the destination plus a separator. A sibling such as "C:\ws2" never
             // passes for "C:\ws".
-            if (!path.StartsWith(Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar)+"\\",StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Invalid package path.");
+            if (!path.StartsWith(Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Invalid package path.");
             // Each parent folder is checked for links before it is created, so a reparse point on
             // the way cannot send the write elsewhere.
             NoLinks(Path.GetDirectoryName(path));
@@ -189,7 +189,7 @@ namespace CyvoRix {
         servicePort=services,
         host="127.0.0.1",
         deviceName=device,
-        fileRoots=new[]{new{id="files",name=freshFolder?"Documents/"+Path.GetFileName(files):"My files",path=files,recursive=outputsOnly}}
+        roots=new[]{new{id="files",name=freshFolder?"Documents/"+Path.GetFileName(files):"My files",path=files,outputsOnly=outputsOnly}}
       }),new UTF8Encoding(false));
       File.WriteAllText(Path.Combine(workspace,"setup-choice.json"),Json.Encode(new{schema=2,deviceName=device,files=files,outputsOnly=outputsOnly,connectNow=true,appearance="auto"}),new UTF8Encoding(false));
       return helper;
