@@ -3,9 +3,11 @@
 #   ./start.sh Meldevio.exe --helper DIR      ./start.sh Setup.exe [--install-desktop]
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
-# Mono finds the Windows API stand-ins (out/user32.dll, out/kernel32.dll) through LD_LIBRARY_PATH,
-# backslash paths through MONO_IOMAP, and the explorer.exe stand-in on PATH.
+# Mono finds the Windows API stand-in out/user32.dll through LD_LIBRARY_PATH, and out/kernel32.dll
+# preloaded (Mono's own config sends kernel32.dll to its internal symbols), backslash paths through
+# MONO_IOMAP, and the explorer.exe stand-in on PATH.
 export MONO_IOMAP=all LD_LIBRARY_PATH="$here/out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" PATH="$here/stubs/bin:$PATH"
+export LD_PRELOAD="$here/out/kernel32.dll${LD_PRELOAD:+:$LD_PRELOAD}"
 # The per-user runtimes where ResponseLinks.NodePath and HelperController.PowerShellPath look.
 runtime="$HOME/.cache/codex-runtimes/codex-primary-runtime/dependencies"
 mkdir -p "$runtime/node/bin" "$runtime/native/powershell"

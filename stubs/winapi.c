@@ -1,6 +1,7 @@
 /* Stand-in for the two Windows API functions that the programs call through P/Invoke, which Mono
    has no entry for: user32.dll SystemParametersInfoW and kernel32.dll CreateDirectoryW. Built by
-   gcc into shared libraries named user32.dll and kernel32.dll; LD_LIBRARY_PATH points Mono at them. */
+   gcc into shared libraries named user32.dll and kernel32.dll: LD_LIBRARY_PATH points Mono at
+   user32.dll, and start.sh preloads kernel32.dll, which Mono's config maps to its own symbols. */
 #include <errno.h>
 #include <stdint.h>
 #include <sys/stat.h>

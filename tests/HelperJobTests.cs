@@ -23,6 +23,15 @@ namespace CyvoRix.Tests {
     }
 
     [Fact]
+    public void AFreshFilesFolderTakesTheNextFreeName() {
+      string root = Host.Folder();
+      Func<string, string> prepare = name => Assert.Single(HelperSettings.Load(FirstRun.Prepare(Path.Combine(root, name), Path.Combine(root, "files"), true, "Test PC", true)).Roots).Path;
+      string first = prepare("first");
+      Assert.Equal(first + " 2", prepare("second"));
+      Assert.True(Directory.Exists(Path.Combine(first + " 2", "outputs")));
+    }
+
+    [Fact]
     public void VerifyPackageInstallsTheEmbeddedDesktopApp() {
       using (var helper = new TestHelper()) {
         string target = Path.Combine(Host.Folder(), "CyvoRix");
