@@ -49,13 +49,14 @@ namespace CyvoRix.Tests {
         string copy = Path.Combine(helper.Directory, "desktop", "Meldevio.exe");
         Assert.Equal(File.ReadAllBytes(Path.Combine(Host.Out, "Meldevio.exe")), File.ReadAllBytes(copy));
         Assert.True(Json.Read(Path.Combine(Path.GetDirectoryName(helper.Directory), "package-manifest.json")).ContainsKey("helper/desktop/Meldevio.exe"));
-        using (var original = Host.Start("Meldevio.exe", "--background", "--helper", helper.Directory)) {
+        using (var original = Process.Start(Host.Program("Meldevio.exe", "--background", "--helper", helper.Directory))) {
           original.WaitForExit();
           Assert.Equal(0, original.ExitCode);
         }
         string lease = Path.Combine(helper.Directory, ".runtime", "desktop-ui.json");
-        Host.Pump(() => File.Exists(lease));
-        using (var app = Process.GetProcessById(Json.Number(Json.Read(lease), "pid"))) {
+        int pid = 0;
+        Host.Pump(() => { try { pid = Json.Number(Json.Read(lease), "pid"); } catch (IOException) { } return pid != 0; });
+        using (var app = Process.GetProcessById(pid)) {
           string command = File.ReadAllText("/proc/" + app.Id + "/cmdline");
           app.Kill();
           Assert.Contains(copy, command);

@@ -22,13 +22,14 @@ namespace CyvoRix.Tests {
       return path;
     }
 
-    public static Process Start(string program, params string[] args) {
-      return Process.Start(new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(Out, program) }.Concat(args).Select(HelperController.Quote))) {
-        UseShellExecute = false, RedirectStandardError = true });
+    public static ProcessStartInfo Program(string program, params string[] args) {
+      return new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(Out, program) }.Concat(args).Select(HelperController.Quote))) { UseShellExecute = false };
     }
 
     public static int Run(string program, out string error, params string[] args) {
-      using (var process = Start(program, args)) {
+      var info = Program(program, args);
+      info.RedirectStandardError = true;
+      using (var process = Process.Start(info)) {
         error = process.StandardError.ReadToEnd();
         process.WaitForExit();
         return process.ExitCode;
