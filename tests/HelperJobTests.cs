@@ -182,10 +182,11 @@ namespace CyvoRix.Tests {
         ResponseLinks.Configure(helper.Directory, false);
         Assert.False(ResponseLinks.DefaultEnabled(helper.Directory));
         var replies = Host.Find<CheckBox>(window, box => box.Text == "Include Meldevio preview links in Codex replies");
-        Host.Find<TextBox>(window, box => box.AccessibleName == "Existing Meldevio helper folder").Text = helper.Directory;
+        var folder = Host.Find<TextBox>(window, box => box.AccessibleName == "Existing Meldevio helper folder");
+        folder.Text = helper.Directory;
         Assert.False(replies.Checked);
         ResponseLinks.Configure(helper.Directory, true);
-        Host.Find<TextBox>(window, box => box.AccessibleName == "Existing Meldevio helper folder").Text = helper.Directory + "/";
+        folder.Text = helper.Directory + "/";
         Assert.True(replies.Checked);
       }
     }
