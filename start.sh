@@ -15,7 +15,8 @@ ln -sf "$(command -v node)" "$runtime/node/bin/node.exe"
 ln -sf "$here/tools/pwsh/pwsh" "$runtime/native/powershell/pwsh.exe"
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99
-  [ -e /tmp/.X11-unix/X99 ] || { Xvfb :99 -screen 0 1280x1024x24 >/dev/null 2>&1 & sleep 2; }
+  # A lock left by a server that has gone is stale: Xvfb replaces it.
+  kill -0 "$(cat /tmp/.X99-lock 2>/dev/null)" 2>/dev/null || { Xvfb :99 -screen 0 1280x1024x24 >/dev/null 2>&1 & sleep 2; }
 fi
 case "${1:-}" in *.exe) exec mono "$here/out/$1" "${@:2}" ;; esac
 exec "$@"
