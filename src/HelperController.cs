@@ -112,7 +112,9 @@ namespace CyvoRix {
     public string SkillsUrl() {
       Start();
       var child = Process.Start(new ProcessStartInfo(ResponseLinks.NodePath(Settings.DirectoryPath), Quote(Path.Combine(Settings.DirectoryPath,"skills-open.mjs"))) { WorkingDirectory = Settings.DirectoryPath, UseShellExecute=false, CreateNoWindow=true, WindowStyle = ProcessWindowStyle.Hidden, RedirectStandardOutput = true, RedirectStandardError = true });
-      try { string output = child.StandardOutput.ReadToEnd(); child.StandardError.ReadToEnd(); if(!child.WaitForExit(15000) || child.ExitCode != 0) throw new InvalidOperationException("Open Sync skills again after the helper has started."); var value = output.Trim(); Uri u; if(!Uri.TryCreate(value, UriKind.Absolute, out u) || u.Scheme != "http" || u.Host != "127.0.0.1" || u.AbsolutePath != "/skills.html" || !Regex.IsMatch(u.Fragment, "^#meldevio-session=[a-f0-9]{64}$")) throw new InvalidOperationException("The local skills screen could not be verified."); return value; } finally { if(child != null) child.Dispose(); }
+      // Both pipes are drained asynchronously, so a stalled or chatty script cannot block before
+      // the 15-second wait; the second wait lets the last output line arrive.
+      try { var output = new System.Text.StringBuilder(); child.OutputDataReceived += (c,e) => { if(e.Data != null) output.AppendLine(e.Data); }; child.ErrorDataReceived += (c,e) => {}; child.BeginOutputReadLine(); child.BeginErrorReadLine(); if(!child.WaitForExit(15000) || child.ExitCode != 0) throw new InvalidOperationException("Open Sync skills again after the helper has started."); child.WaitForExit(); var value = output.ToString().Trim(); Uri u; if(!Uri.TryCreate(value, UriKind.Absolute, out u) || u.Scheme != "http" || u.Host != "127.0.0.1" || u.AbsolutePath != "/skills.html" || !Regex.IsMatch(u.Fragment, "^#meldevio-session=[a-f0-9]{64}$")) throw new InvalidOperationException("The local skills screen could not be verified."); return value; } finally { if(child != null) child.Dispose(); }
     }
     public void Stop() {
       var state = Read(false);
