@@ -223,7 +223,8 @@ namespace CyvoRix {
             // Both streams are read at the same time, before waiting for exit, so a full output
             // pipe cannot block the child process.
             var completed=process.StandardOutput.ReadToEndAsync(); var errorText=process.StandardError.ReadToEndAsync();
-            if(!process.WaitForExit(60000)) throw new InvalidOperationException("The update is still running. Wait before retrying.");
+            // A step still running after 60 seconds is stopped before the package folder is deleted.
+            if(!process.WaitForExit(60000)) { try{process.Kill();process.WaitForExit();}catch{} throw new InvalidOperationException("The update is still running. Wait before retrying."); }
             Task.WaitAll(completed, errorText);
             // Short stderr text is shown to the user as it is. Text of 2000 characters or more is
             // replaced with a generic message.
