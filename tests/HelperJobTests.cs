@@ -61,6 +61,14 @@ namespace CyvoRix.Tests {
           app.Kill();
           Assert.Contains(copy, command);
         }
+        // A step that runs past its minute is stopped before the package it reads is deleted.
+        string node = Path.Combine(helper.Directory, "tools", "node.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(node));
+        File.WriteAllText(node, "#!/bin/sh\necho $$ > \"$0.pid\"\nexec sleep 70\n");
+        Process.Start("chmod", "+x " + node).WaitForExit();
+        Assert.Equal(1, Host.Run("Setup.exe", out string error, "--verify-update", helper.Directory));
+        Assert.Contains("The update is still running", error);
+        Assert.Throws<ArgumentException>(() => Process.GetProcessById(int.Parse(File.ReadAllText(node + ".pid"))));
       }
     }
 
@@ -150,7 +158,13 @@ namespace CyvoRix.Tests {
     [Fact]
     public void ManageSkillsGetsTheLocalSkillsAddress() {
       using (var helper = new TestHelper()) {
-        Assert.Matches("^http://127\\.0\\.0\\.1:\\d+/skills\\.html#meldevio-session=[a-f0-9]{64}$", new HelperController(helper.Settings).SkillsUrl());
+        string script = Path.Combine(helper.Directory, "skills-open.mjs");
+        File.Move(script, Path.Combine(helper.Directory, "skills-real.mjs"));
+        // A script that writes more to its error stream than a pipe holds, before the address.
+        File.WriteAllText(script, "process.stderr.write('x'.repeat(1 << 20));\nawait import('./skills-real.mjs');\n");
+        var url = System.Threading.Tasks.Task.Run(() => new HelperController(helper.Settings).SkillsUrl());
+        Assert.True(url.Wait(60000));
+        Assert.Matches("^http://127\\.0\\.0\\.1:\\d+/skills\\.html#meldevio-session=[a-f0-9]{64}$", url.Result);
       }
     }
 
