@@ -373,7 +373,9 @@ public sealed class FirstRunWindow : Form {
         browse.Visible = outputs.Visible = !reuse.Checked;
         // When a helper is reused, agent setup needs windows-agents.mjs in that helper folder.
         // Without it the choice is forced back to "Website only".
-        agents.Enabled = !reuse.Checked || System.IO.File.Exists(System.IO.Path.Combine(existing.Text, "windows-agents.mjs"));
+        // A path that cannot be combined counts as an older helper as well.
+        try { agents.Enabled = !reuse.Checked || System.IO.File.Exists(System.IO.Path.Combine(existing.Text, "windows-agents.mjs")); }
+        catch { agents.Enabled = false; }
         if (!agents.Enabled) agents.SelectedIndex = 0;
         agentNote.Text = agents.Enabled ? "" : "This older helper keeps its existing agent connections. New agent setup requires a current managed helper.";
         agentNote.Visible = !agents.Enabled;
