@@ -41,12 +41,12 @@ namespace CyvoRix {
 "if (@(Get-ChildItem -LiteralPath $meldevioActual -Force).Count -eq 0) { Remove-Item -LiteralPath $meldevioActual }\n"+
 "Write-Output 'CyvoRix removed. Your PC helper, files and private connection were kept.'\n";
   /// <summary>
-  /// Returns the lowercase hex SHA-256 of the embedded payload: 64 characters, with the dashes from
-  /// BitConverter removed.
+  /// Returns the lowercase hex SHA-256 of the embedded payload, or of the running executable when
+  /// there is none: 64 characters, with the dashes from BitConverter removed.
   /// </summary>
   public static string PayloadHash()
   {
-   using(Stream payload=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Meldevio.payload"))
+   using(Stream payload=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Meldevio.payload")??File.OpenRead(System.Reflection.Assembly.GetExecutingAssembly().Location))
     using(System.Security.Cryptography.SHA256 hasher=System.Security.Cryptography.SHA256.Create()) return BitConverter.ToString(hasher.ComputeHash(payload)).Replace("-","").ToLowerInvariant();
   }
   public static readonly string InstallFolder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","CyvoRix");
