@@ -63,8 +63,9 @@ public sealed class SetupWindow : Form {
   // only shows a message and leaves the form usable.
   try{HelperSettings.Load(folder);}catch{status.Text="Choose a complete Meldevio helper folder before installing.";return;}
   install.Enabled=false;status.Text="Installing the desktop app. Your existing helper stays in place…";
-  // The app is launched only after the install finishes without throwing.
-  try{await Task.Run(()=>InstallEngine.Install(folder,desktopOption,startupOption,repliesOption));status.Text="Installed. Find Meldevio in Start."+(repliesOption?" Preview links are enabled for new Codex chats; reopen existing chats to load the preference.":" Automatic reply links are off.");install.Text="Installed";if(launch.Checked)Process.Start(new ProcessStartInfo(Path.Combine(InstallEngine.InstallFolder,"Meldevio.exe")){UseShellExecute=true});}
+  // The app is launched only after the install finishes without throwing; a launch that fails
+  // leaves the install reported as done.
+  try{await Task.Run(()=>InstallEngine.Install(folder,desktopOption,startupOption,repliesOption));status.Text="Installed. Find Meldevio in Start."+(repliesOption?" Preview links are enabled for new Codex chats; reopen existing chats to load the preference.":" Automatic reply links are off.");install.Text="Installed";if(launch.Checked)try{Process.Start(new ProcessStartInfo(Path.Combine(InstallEngine.InstallFolder,"Meldevio.exe")){UseShellExecute=true});}catch{}}
   catch (InvalidOperationException ex){status.Text=ex.Message;install.Enabled=true;}
   catch{status.Text="Installation could not finish. Quit Meldevio from its tray icon if it is open, then retry. Your original helper and files were kept.";install.Enabled=true;}
  }
