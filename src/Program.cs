@@ -38,7 +38,9 @@ namespace CyvoRix {
       string selection = DefaultHelper();
       string sidecar = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "desktop.json");
       if (File.Exists(sidecar)) {
-        selection = Json.Text(Json.Read(sidecar), "helperDirectory");
+        // A desktop.json without a helper folder keeps the default.
+        string configured = Json.Text(Json.Read(sidecar), "helperDirectory");
+        if (!String.IsNullOrWhiteSpace(configured)) selection = configured;
       }
 
       int index = Array.IndexOf(args, "--helper");
