@@ -222,7 +222,8 @@ namespace CyvoRix {
                 menu.Items.Add("Quit app (keep sharing)", null, delegate { quitting = true; Close(); });
                 tray = new NotifyIcon { Icon = Icon, Text = "farsill", Visible = true, ContextMenuStrip = menu };
                 tray.DoubleClick += delegate { RestoreWindow(); };
-                ClaimLease();
+                // A lease held by another window leaves no tray icon behind.
+                try { ClaimLease(); } catch { tray.Dispose(); throw; }
                 // The order matters: the connection is read first, "start" launches the updater
                 // without waiting, and the status is read again before the periodic timer takes
                 // over.
