@@ -105,13 +105,13 @@ namespace CyvoRix {
   }
   public static void Shortcut(string path,string target,string arguments)
   {
-   dynamic shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));dynamic wrote=shell.CreateShortcut(path);
+   dynamic shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));dynamic link=shell.CreateShortcut(path);
    try{
     // An existing shortcut with this name is overwritten only when it already points to the same
     // target. This protects shortcuts that belong to another app.
-    if(File.Exists(path)){string location=Path.GetFullPath((string)wrote.TargetPath);if(!string.Equals(location,Path.GetFullPath(target),StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("A shortcut with this name already points to another app.");}
-    wrote.TargetPath=target;wrote.Arguments=arguments;wrote.WorkingDirectory=Path.GetDirectoryName(target);wrote.IconLocation=target+",0";wrote.Description="farsill PC companion";wrote.Save();
-    }finally{System.Runtime.InteropServices.Marshal.FinalReleaseComObject(wrote);System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);}
+    if(File.Exists(path)){string location=Path.GetFullPath((string)link.TargetPath);if(!string.Equals(location,Path.GetFullPath(target),StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("A shortcut with this name already points to another app.");}
+    link.TargetPath=target;link.Arguments=arguments;link.WorkingDirectory=Path.GetDirectoryName(target);link.IconLocation=target+",0";link.Description="farsill PC companion";link.Save();
+    }finally{System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);}
   }
   public static void Install(string helper,bool desktop,bool startup,bool responseLinks)
   {
@@ -129,12 +129,12 @@ namespace CyvoRix {
    // Older-edition shortcuts are removed only when that edition's marker names the same helper
    // folder. An unrelated older install keeps its shortcuts.
    if(File.Exists(oldMarker)&&Json.Text(Json.Read(oldMarker),"product")=="Paliselle Desktop"&&string.Equals(Json.Text(Json.Read(oldMarker),"helperDirectory"),Path.GetFullPath(helper),StringComparison.OrdinalIgnoreCase)){
-    string oldLink=Path.Combine(oldPrograms,"Paliselle.exe"),oldMeldevioPrograms=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"CyvoRix");
-    RemoveOwnedShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"Meldevio.lnk"),oldLink);RemoveOwnedShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup),"CyvoRix.lnk"),oldLink);RemoveOwnedShortcut(Path.Combine(oldMeldevioPrograms,"Meldevio.lnk"),oldLink);RemoveOwnedShortcut(Path.Combine(oldMeldevioPrograms,"Uninstall Meldevio.lnk"),Path.Combine(oldPrograms,"Uninstall.cmd"));
+    string oldExe=Path.Combine(oldPrograms,"Paliselle.exe"),oldMeldevioPrograms=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"CyvoRix");
+    RemoveOwnedShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"Meldevio.lnk"),oldExe);RemoveOwnedShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup),"CyvoRix.lnk"),oldExe);RemoveOwnedShortcut(Path.Combine(oldMeldevioPrograms,"Meldevio.lnk"),oldExe);RemoveOwnedShortcut(Path.Combine(oldMeldevioPrograms,"Uninstall Meldevio.lnk"),Path.Combine(oldPrograms,"Uninstall.cmd"));
     // The Start-menu folder is deleted only once it is empty, so anything the user added there
     // stays.
     if(Directory.Exists(oldMeldevioPrograms)&&Directory.GetFileSystemEntries(oldMeldevioPrograms).Length==0)Directory.Delete(oldMeldevioPrograms);
-    string vue=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"Paliselle Desktop");RemoveOwnedShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"Paliselle.lnk"),oldLink);RemoveOwnedShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup),"Paliselle Desktop.lnk"),oldLink);RemoveOwnedShortcut(Path.Combine(vue,"Paliselle.lnk"),oldLink);RemoveOwnedShortcut(Path.Combine(vue,"Uninstall Paliselle.lnk"),Path.Combine(oldPrograms,"Uninstall.cmd"));if(Directory.Exists(vue)&&Directory.GetFileSystemEntries(vue).Length==0)Directory.Delete(vue);}
+    string palisellePrograms=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"Paliselle Desktop");RemoveOwnedShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"Paliselle.lnk"),oldExe);RemoveOwnedShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup),"Paliselle Desktop.lnk"),oldExe);RemoveOwnedShortcut(Path.Combine(palisellePrograms,"Paliselle.lnk"),oldExe);RemoveOwnedShortcut(Path.Combine(palisellePrograms,"Uninstall Paliselle.lnk"),Path.Combine(oldPrograms,"Uninstall.cmd"));if(Directory.Exists(palisellePrograms)&&Directory.GetFileSystemEntries(palisellePrograms).Length==0)Directory.Delete(palisellePrograms);}
    Directory.CreateDirectory(meldevioPrograms);Shortcut(Path.Combine(meldevioPrograms,"Meldevio.lnk"),exe,"");Shortcut(Path.Combine(meldevioPrograms,"Uninstall Meldevio.lnk"),Path.Combine(InstallFolder,"Uninstall.cmd"),"");
    if(desktop)Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"Meldevio.lnk"),exe,"");
    // If start-with-Windows is off, a startup link is removed, but only one that targets this exe.
