@@ -67,13 +67,13 @@ namespace CyvoRix
         }
         public static void RunHelper(string helper, string script, string argument, int timeout)
         {
-            var inspect = new ProcessStartInfo(Path.Combine(helper, "tools", "node.exe"),
+            var startInfo = new ProcessStartInfo(Path.Combine(helper, "tools", "node.exe"),
                 HelperController.Quote(Path.Combine(helper,script)) + (string.IsNullOrEmpty(argument)?"" : " " + HelperController.Quote(argument))) {
                 WorkingDirectory=helper,
                 UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,
                 RedirectStandardOutput=true,RedirectStandardError=true};
 
-            using (var process = Process.Start(inspect)) {
+            using (var process = Process.Start(startInfo)) {
                 // Both streams are read asynchronously so a full pipe buffer cannot stall the
                 // child while waiting for exit.
                 var readOutput = process.StandardOutput.ReadToEndAsync();
