@@ -25,7 +25,7 @@ namespace CyvoRix {
         readonly Label updateText;
         readonly Button connect;
         readonly Button pause;
-        readonly Button open;
+        readonly Button searchButton;
         readonly Button copy;
         readonly Button recentOpen;
         readonly ListView recent;
@@ -113,9 +113,9 @@ namespace CyvoRix {
             rootFilter.SelectedIndex = 0;
             rootFilter.SelectedIndexChanged += async delegate { fileOffset = 0; await RefreshFiles(); };
             fileActions.Controls.Add(rootFilter);
-            open = Branding.Button("Search / refresh", true);
-            open.Click += async delegate { fileOffset = 0; await RefreshFiles(); };
-            fileActions.Controls.Add(open);
+            searchButton = Branding.Button("Search / refresh", true);
+            searchButton.Click += async delegate { fileOffset = 0; await RefreshFiles(); };
+            fileActions.Controls.Add(searchButton);
             files.Controls.Add(fileActions, 0, 1);
             recent = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = false, BorderStyle = BorderStyle.None, HeaderStyle = ColumnHeaderStyle.Nonclickable, AccessibleName = "Shared files", Font = new Font("Segoe UI", 10) };
             recent.Columns.Add("Name", 400); recent.Columns.Add("Folder", 160); recent.Columns.Add("Type", 85);
@@ -167,7 +167,7 @@ namespace CyvoRix {
                 catch { ShowError("The clipboard is unavailable. Try again."); } };
             connections.Controls.Add(copy);
             Section(connections, "Account setup");
-            Button setup = Branding.Button("Manage connection…", false); setup.Click += delegate { using (FirstRunWindow path = new FirstRunWindow(settings.DirectoryPath, false)) path.ShowDialog(this); };
+            Button setup = Branding.Button("Manage connection…", false); setup.Click += delegate { using (FirstRunWindow setupWindow = new FirstRunWindow(settings.DirectoryPath, false)) setupWindow.ShowDialog(this); };
             connections.Controls.Add(setup);
 
             // Skills
@@ -328,7 +328,7 @@ namespace CyvoRix {
             connect.Visible = !next.RemoteOnline; connect.Enabled = !next.ConnectorRunning || !next.LocalOnline;
             // Pause is allowed only once file activity is known and no file is being edited.
             connect.Text = connect.Enabled ? "Connect computer" : "Reconnecting…"; pause.Visible = next.LocalOnline || next.ConnectorRunning; pause.Enabled = next.ActivityKnown && next.ActiveEditors == 0;
-            open.Enabled = next.LocalOnline;
+            searchButton.Enabled = next.LocalOnline;
             // When sharing is not running locally the file list is cleared so no entries remain
             // that could no longer be opened.
             if (!next.LocalOnline) { recent.Items.Clear(); empty.Text = "Sharing is paused. Open Connections to start it."; empty.Visible = true; empty.BringToFront(); }
@@ -406,7 +406,7 @@ namespace CyvoRix {
             // order.
             string root = rootFilter.SelectedIndex <= 0 ? "" : controller.Settings.Roots[rootFilter.SelectedIndex - 1].Id;
             int offset = fileOffset;
-            open.Enabled = false;
+            searchButton.Enabled = false;
             try {
                 FilePage result = await Task.Run(delegate { return controller.Library(search, root, offset); });
                 if (IsDisposed) return;
@@ -432,7 +432,7 @@ namespace CyvoRix {
                 recentOpen.Enabled = recent.SelectedItems.Count > 0;
                 footer.Text = result.Limited ? "Some folders could not be indexed. Your access settings are unchanged." : "Newest files first · Only your approved folders are shown.";
             } catch { if (!IsDisposed) { fileCount.Text = "Could not load files"; footer.Text = "Check Connections, then try Search / refresh."; } }
-            finally { loadingFiles = false; if (!IsDisposed) { open.Enabled = true; if (filesRefreshPending) { filesRefreshPending = false; BeginInvoke(new Action(async delegate { await RefreshFiles(); })); } } }
+            finally { loadingFiles = false; if (!IsDisposed) { searchButton.Enabled = true; if (filesRefreshPending) { filesRefreshPending = false; BeginInvoke(new Action(async delegate { await RefreshFiles(); })); } } }
         }
         async Task OpenSelected() {
             if (recent.SelectedItems.Count == 0) return;
