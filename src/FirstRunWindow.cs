@@ -10,7 +10,7 @@ namespace CyvoRix {
 public sealed class FirstRunWindow : Form {
     private readonly TextBox files, device, existing;
     private readonly CheckBox outputs, reuse, startup, replies, updateHelper;
-    private readonly Button install, connect, direct, check, open, copy, skills;
+    private readonly Button install, codexHelp, direct, check, open, copy, skills;
     private readonly Timer pairingTimer;
     private bool polling, waitingRemote, websiteReady;
     private string verificationUrl;
@@ -167,10 +167,10 @@ public sealed class FirstRunWindow : Form {
         check = TextButton("Check connection again"); check.Enabled = false;
         check.Click += async (c, e) => await Check();
         connectionHelp.Controls.Add(check);
-        connect = TextButton("Get help from Codex"); connect.Enabled = false;
-        connect.Click += (c, e) => { try { FirstRun.OpenSetup(helperPath); status.Text = "Send the setup request in Codex, then return here."; }
+        codexHelp = TextButton("Get help from Codex"); codexHelp.Enabled = false;
+        codexHelp.Click += (c, e) => { try { FirstRun.OpenSetup(helperPath); status.Text = "Send the setup request in Codex, then return here."; }
             catch { status.Text = "Open Codex and try again, or copy the setup request."; } };
-        connectionHelp.Controls.Add(connect);
+        connectionHelp.Controls.Add(codexHelp);
         var prompt = TextButton("Copy setup request");
         // The workspace named in the request is the parent folder of the helper.
         // FirstRun.Workspace is used when no helper exists yet.
@@ -250,7 +250,7 @@ public sealed class FirstRunWindow : Form {
         // check runs once the window is shown.
         if (selectedHelper != null) {
             helperPath = selectedHelper;
-            direct.Enabled = connect.Enabled = check.Enabled = skills.Enabled = true;
+            direct.Enabled = codexHelp.Enabled = check.Enabled = skills.Enabled = true;
             steps.SelectedIndex = 1;
             Shown += async (c, e) => await Check();
         }
@@ -509,7 +509,7 @@ public sealed class FirstRunWindow : Form {
                 return selected;
             });
             status.Text = "PC ready. Sign in and connect to your account next.";
-            direct.Enabled = connect.Enabled = check.Enabled = skills.Enabled = true;
+            direct.Enabled = codexHelp.Enabled = check.Enabled = skills.Enabled = true;
             install.Text = "PC prepared";
             // Switching to reuse mode makes LoadPreferences reload the form from the helper just
             // prepared. A later Continue then works on that helper instead of preparing a new one.
