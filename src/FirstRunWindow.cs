@@ -314,7 +314,7 @@ public sealed class FirstRunWindow : Form {
         int index = steps.SelectedIndex;
         install.Visible = index == 0; direct.Visible = index == 1; open.Visible = index == 2;
         // Enter triggers whichever primary button belongs to the current page.
-        AcceptButton = index == 0 ? (IButtonControl)install : (index == 1 ? direct : (IButtonControl)open);
+        AcceptButton = index == 0 ? install : (index == 1 ? direct : open);
         for (int i = 0; i < 3; i++) {
             milestones[i].Font = new Font("Segoe UI", 10, i == index ? FontStyle.Bold : FontStyle.Regular);
         }
