@@ -108,7 +108,7 @@ namespace CyvoRix {
     }
 
     public static Button Button(string text, bool primary = false) {
-      var result = new FeedbackButton {
+      return new FeedbackButton {
         Text = text,
         AutoSize = true,
         MinimumSize = new Size(108, 36),
@@ -124,7 +124,6 @@ namespace CyvoRix {
         },
         Tag = primary
       };
-      return result;
     }
 
     /// <summary>
