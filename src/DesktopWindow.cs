@@ -71,7 +71,7 @@ namespace CyvoRix {
                 nb.Text = labels[n]; nb.AccessibleName = labels[n]; nb.TextAlign = ContentAlignment.MiddleLeft; nb.Width = 154; nb.Height = 42; nb.FlatStyle = FlatStyle.Flat; nb.Padding = new Padding(12,0,0,0); nb.Margin = new Padding(0,0,0,5);
                 nb.FlatAppearance.BorderSize = 0; nb.Click += delegate { SelectPage(index); };
                 navigation[n] = nb; nav.Controls.Add(nb); }
-            Label version = Label("Desktop 0.8.19", 9, false);
+            Label version = Label("Desktop " + Branding.Version, 9, false);
             version.Dock = DockStyle.Bottom; version.Height = 25; version.Tag = "muted";
             TableLayoutPanel brandStack = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3 };
             brandStack.RowStyles.Add(new RowStyle(SizeType.Absolute, 82)); brandStack.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); brandStack.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));

@@ -210,7 +210,7 @@ public sealed class FirstRunWindow : Form {
         actionRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         actionRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         frame.Controls.Add(actionRow, 0, 4);
-        var version = TextLabel("Windows preview 0.8.19", 9, false);
+        var version = TextLabel("Windows preview " + Branding.Version, 9, false);
         version.Tag = "muted";
         version.Anchor = AnchorStyles.Left;
         actionRow.Controls.Add(version, 0, 0);

@@ -48,7 +48,7 @@ public sealed class SetupWindow : Form {
   helper.TextChanged+=(_,__)=>LoadReplyPreference();
   LoadReplyPreference();
   install=Branding.Button("Install Meldevio",true);install.Margin=new Padding(0,18,0,8);install.Click+=async(_,__)=>await Install();p.Controls.Add(install);
-  status=Branding.Text("No administrator access needed. Desktop preview 0.8.19 · unsigned.",9);status.MaximumSize=new Size(585,0);status.ForeColor=Branding.Muted;p.Controls.Add(status);
+  status=Branding.Text("No administrator access needed. Desktop preview "+Branding.Version+" · unsigned.",9);status.MaximumSize=new Size(585,0);status.ForeColor=Branding.Muted;p.Controls.Add(status);
  }
  /// <summary>
  /// Any failure reading the helper's preference unchecks the option rather than leaving a stale
