@@ -199,9 +199,9 @@ namespace CyvoRix {
       string directory=Path.Combine(Path.GetTempPath(),"meldevio-update-"+Guid.NewGuid().ToString("N"));
       try {
         Extract(directory);
-        string resources=Path.Combine(directory,"helper","desktop");
-        Directory.CreateDirectory(resources);
-        string destination=Path.Combine(resources,"Meldevio.exe");
+        string desktop=Path.Combine(directory,"helper","desktop");
+        Directory.CreateDirectory(desktop);
+        string destination=Path.Combine(desktop,"Meldevio.exe");
         // The embedded payload is used when it is present. Otherwise the running executable is
         // copied in its place.
         using (Stream resource=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Meldevio.payload") ?? File.OpenRead(System.Reflection.Assembly.GetExecutingAssembly().Location)) using (var output=File.Create(destination)) resource.CopyTo(output);
@@ -222,10 +222,10 @@ namespace CyvoRix {
           {
             // Both streams are read at the same time, before waiting for exit, so a full output
             // pipe cannot block the child process.
-            var completed=process.StandardOutput.ReadToEndAsync(); var errorText=process.StandardError.ReadToEndAsync();
+            var outputText=process.StandardOutput.ReadToEndAsync(); var errorText=process.StandardError.ReadToEndAsync();
             // A step still running after 60 seconds is stopped before the package folder is deleted.
             if(!process.WaitForExit(60000)) { try{process.Kill();process.WaitForExit();}catch{} throw new InvalidOperationException("The update is still running. Wait before retrying."); }
-            Task.WaitAll(completed, errorText);
+            Task.WaitAll(outputText, errorText);
             // Short stderr text is shown to the user as it is. Text of 2000 characters or more is
             // replaced with a generic message.
             if(process.ExitCode!=0) throw new InvalidOperationException(errorText.Result.Length<2000?errorText.Result.Trim():"The helper update stopped safely.");
